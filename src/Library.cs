@@ -1,0 +1,12 @@
+namespace Lab.Pid.Instrument
+{
+	/// <summary>
+	/// Empty hook. Calling it has no effect.
+	/// </summary>
+	public static class Library
+	{
+		public static void Initialize()
+		{
+		}
+	}
+}
