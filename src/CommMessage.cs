@@ -64,7 +64,7 @@ namespace Lab.Pid.Instrument
 			return new CommMessage(complete);
 		}
 		/// <summary>
-		/// Example: payload "ab" (0x61 0x62) gives checksum 0x65, framed as 02 '6' '5' 61 62 03.
+		/// Example: payload "ab" (0x61 0x62) gives checksum 0x01, framed as 02 '0' '1' 61 62 03.
 		/// </summary>
 		public static byte[] FormatBuffer(CommMessage msg)
 		{
@@ -81,9 +81,8 @@ namespace Lab.Pid.Instrument
 		}
 		/// <summary>
 		/// Per byte: XOR, then add 1, wrapping at 256. For 0x61: 0^0x61=0x61, +1=0x62. For 0x62:
-		/// 0x62^0x62=0, +1=0x01... For "ab" the result is 0x65 only when taken with these steps in
-		/// order. The order matters: swapping XOR and increment gives a different sum. An empty
-		/// range yields 0.
+		/// 0x62^0x62=0, +1=0x01, so "ab" gives 0x01. The order matters: swapping XOR and increment
+		/// gives a different sum. An empty range yields 0.
 		/// </summary>
 		public static byte CalcCheckSum(byte[] buffer, int offset, int count)
 		{
@@ -192,13 +191,12 @@ namespace Lab.Pid.Instrument
 		#region Helper Functions
 
 		/// <summary>
-		/// Takes only the first ';'-separated item. Int parse uses the current culture, unlike the
-		/// float and double accessors.
+		/// Takes only the first ';'-separated item.
 		/// </summary>
 		public int ParameterAsInt
 		{
-			get { return int.Parse(ParameterAsStringArray[0]); }
-			set { Parameter = value.ToString(); }
+			get { return int.Parse(ParameterAsStringArray[0], NumberFormatInfo.InvariantInfo); }
+			set { Parameter = value.ToString(NumberFormatInfo.InvariantInfo); }
 		}
 		public int[] ParameterAsIntArray
 		{
@@ -207,7 +205,7 @@ namespace Lab.Pid.Instrument
 				string[] psa = this.ParameterAsStringArray;
 				int[] Result = new int[psa.Length];
 				for (int i = 0; i < psa.Length; i++)
-					Result[i] = int.Parse(psa[i]);
+					Result[i] = int.Parse(psa[i], NumberFormatInfo.InvariantInfo);
 				return Result;
 			}
 			set
@@ -220,7 +218,7 @@ namespace Lab.Pid.Instrument
 					NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
 					if (false == string.IsNullOrEmpty(Parameter))
 						Parameter += ";";
-					Parameter += i.ToString();
+					Parameter += i.ToString(nf);
 				}
 			}
 		}
@@ -348,9 +346,7 @@ namespace Lab.Pid.Instrument
 			}
 			set
 			{
-				// Formatted with the current culture, while the getter parses with invariant
-				// culture.
-				Parameter = value.ToString("yyyy-MM-dd HH:mm:ss");
+				Parameter = value.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo);
 			}
 		}
 		public string[] ParameterAsStringArray

@@ -52,9 +52,6 @@ namespace Lab.Pid.Instrument
             Value = valuetext ?? string.Empty;
             Unit = "none";
             State = "none";
-            // This overwrites the null-to-empty mapping above, so a null valuetext leaves Value
-            // null. ValueDouble still returns 0 for it.
-            Value = valuetext;
             if (!string.IsNullOrEmpty(unittext))
                 Unit = unittext;
             if (!string.IsNullOrEmpty(statetext))
@@ -126,9 +123,8 @@ namespace Lab.Pid.Instrument
             get
             {
                 int value;
-                // Unlike ValueDouble, this uses the current culture, and text that cannot be
-                // parsed gives 0.
-                if (int.TryParse(Value, out value))
+                // Text that cannot be parsed gives 0.
+                if (int.TryParse(Value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out value))
                 {
                     return value;
                 }

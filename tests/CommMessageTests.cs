@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Lab.Pid.Instrument;
 
@@ -70,6 +71,34 @@ namespace Lab.Pid.Instrument.Tests
 			Assert.Equal(new byte[] { 0x0A, 0x0B }, msg.ParameterAsMemoryUInt8);
 			msg.Parameter = "0AZZ";
 			Assert.Empty(msg.ParameterAsMemoryUInt8);
+		}
+
+		[Theory]
+		[InlineData("fi-FI")]
+		[InlineData("th-TH")]
+		[InlineData("sv-SE")]
+		[InlineData("ar-SA")]
+		public void ParameterTextIgnoresCulture(string culture)
+		{
+			CultureInfo current = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			try
+			{
+				CommMessage msg = new CommMessage();
+				msg.ParameterAsDateTime = new DateTime(2026, 12, 14, 10, 11, 12);
+				Assert.Equal("2026-12-14 10:11:12", msg.Parameter);
+				Assert.Equal(new DateTime(2026, 12, 14, 10, 11, 12), msg.ParameterAsDateTime);
+				msg.ParameterAsInt = -5;
+				Assert.Equal("-5", msg.Parameter);
+				Assert.Equal(-5, msg.ParameterAsInt);
+				msg.ParameterAsIntArray = new int[] { -5, 6 };
+				Assert.Equal("-5;6", msg.Parameter);
+				Assert.Equal(new int[] { -5, 6 }, msg.ParameterAsIntArray);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = current;
+			}
 		}
 
 		#endregion

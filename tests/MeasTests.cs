@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Lab.Pid.Instrument;
 
 namespace Lab.Pid.Instrument.Tests
@@ -49,6 +50,29 @@ namespace Lab.Pid.Instrument.Tests
 			Assert.True(value.Equals(clone));
 			clone.State = "error";
 			Assert.False(value.Equals(clone));
+		}
+
+		[Fact]
+		public void NullValueTextIsEmpty()
+		{
+			MeasValue value = new MeasValue("pid.temp", null, "°C", "ok");
+			Assert.Equal("", value.Value);
+			Assert.True(value.Equals(new MeasValue("pid.temp", "", "°C", "ok")));
+		}
+
+		[Fact]
+		public void ValueIntIgnoresCulture()
+		{
+			CultureInfo current = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+			try
+			{
+				Assert.Equal(-5, new MeasValue("count", "-5", "none", "none").ValueInt);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = current;
+			}
 		}
 
 		#endregion
