@@ -101,12 +101,12 @@ namespace Lab.Pid.Instrument
 		}
 		protected override void ChannelWrite(byte[] buffer)
 		{
-			uint unused = 0;
-			FTDI.FT_STATUS ret = this.UsbChannel.Write(buffer, buffer.Length, ref unused);
-			if (FTDI.FT_STATUS.FT_OK == ret)
+			uint written = 0;
+			FTDI.FT_STATUS ret = this.UsbChannel.Write(buffer, buffer.Length, ref written);
+			if (FTDI.FT_STATUS.FT_OK == ret && buffer.Length == written)
 				return;
-			// Every non-OK write status becomes TimeoutException so CommBase's timeout handling
-			// picks it up.
+			// Every non-OK write status, and a write that sent only part of the buffer, becomes
+			// TimeoutException so CommBase's timeout handling picks it up.
 			throw new TimeoutException();
 		}
 		protected override byte ChannelReadByte()

@@ -34,8 +34,8 @@ namespace Lab.Pid.Instrument
         }
 
         /// <summary>
-        /// Connects to the first port that answers the identify query with any non-empty reply,
-        /// then defers to CreateAndConnect, which still rejects replies other than "lab.pid".
+        /// Connects to the first port that answers the identify query with "lab.pid"; ports with
+        /// other devices are skipped.
         /// </summary>
         private static Device _FindAndConnect()
         {
@@ -43,13 +43,13 @@ namespace Lab.Pid.Instrument
             foreach (string connection in connections)
             {
                 string ident = _Identify(connection);
-                if (!string.IsNullOrEmpty(ident))
+                if ("lab.pid" == ident)
                 {
                     Device i1805 = CreateAndConnect(connection);
                     return i1805;
                 }
             }
-            // Reached when no port answered, including when the port list is empty.
+            // Reached when no port answered "lab.pid", including when the port list is empty.
             throw new Exception("No device found.");
         }
 
