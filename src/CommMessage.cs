@@ -14,7 +14,7 @@ namespace Lab.Pid.Instrument
 	{
 		public const byte StartCharacter = (byte)'\x02';
 		public const byte StopCharacter = (byte)'\x03';
-		public const char DelimCharacter = (char)' ';
+		public const char DelimCharacter = ' ';
 
 		#region Format
 
@@ -150,7 +150,7 @@ namespace Lab.Pid.Instrument
 				// as command "cmd" with an empty parameter.
 				if (false == (0 < this.Parameter.Length))
 					return Result;
-				Result += Convert.ToChar(CommMessage.DelimCharacter);
+				Result += CommMessage.DelimCharacter;
 				Result += this.Parameter;
 				return Result;
 			}
@@ -244,7 +244,6 @@ namespace Lab.Pid.Instrument
 					return;
 				foreach (uint i in value)
 				{
-					NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
 					if (false == string.IsNullOrEmpty(Parameter))
 						Parameter += ";";
 					Parameter += i.ToString();
@@ -260,10 +259,9 @@ namespace Lab.Pid.Instrument
 			}
 			set
 			{
-				float arg = (float)value;
 				NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
 				// Always five decimals with a '.' separator, for example 1.5 becomes "1.50000".
-				Parameter = string.Format(nf, "{0:F5}", arg);
+				Parameter = string.Format(nf, "{0:F5}", value);
 			}
 		}
 		public float[] ParameterAsFloatArray
@@ -284,11 +282,10 @@ namespace Lab.Pid.Instrument
 					return;
 				foreach (float i in value)
 				{
-					float p = (float)i;
 					NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
 					if (false == string.IsNullOrEmpty(Parameter))
 						Parameter += ";";
-					Parameter += string.Format(nf, "{0:F5}", p);
+					Parameter += string.Format(nf, "{0:F5}", i);
 				}
 			}
 		}
@@ -301,9 +298,8 @@ namespace Lab.Pid.Instrument
 			}
 			set
 			{
-				double arg = (double)value;
 				NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
-				Parameter = string.Format(nf, "{0:F5}", arg);
+				Parameter = string.Format(nf, "{0:F5}", value);
 			}
 		}
 		public double[] ParameterAsDoubleArray
@@ -324,11 +320,10 @@ namespace Lab.Pid.Instrument
 					return;
 				foreach (double i in value)
 				{
-					double p = (double)i;
 					NumberFormatInfo nf = NumberFormatInfo.InvariantInfo;
 					if (false == string.IsNullOrEmpty(Parameter))
 						Parameter += ";";
-					Parameter += string.Format(nf, "{0:F5}", p);
+					Parameter += string.Format(nf, "{0:F5}", i);
 				}
 			}
 		}
@@ -361,9 +356,7 @@ namespace Lab.Pid.Instrument
 			{
 				if (null == value)
 					return;
-				string ReturnString = String.Join(";", value);
-				this.Parameter = ReturnString;
-				return;
+				this.Parameter = String.Join(";", value);
 			}
 		}
 		public bool ParameterAsBool
