@@ -178,17 +178,17 @@ namespace Lab.Pid.Instrument
 
 		public void Write(string text)
 		{
-			byte[] check = System.Text.Encoding.ASCII.GetBytes(text);
+			byte[] data = System.Text.Encoding.ASCII.GetBytes(text);
 			// Stale input is flushed before each write so the next Read does not pick up an old
 			// reply.
 			ChannelBufferReset();
-			ChannelWrite(check);
+			ChannelWrite(data);
 		}
 		public void Write(CommMessage msg)
 		{
-			byte[] check = CommMessage.FormatBuffer(msg);
+			byte[] frame = CommMessage.FormatBuffer(msg);
 			ChannelBufferReset();
-			ChannelWrite(check);
+			ChannelWrite(frame);
 		}
 
 		public void WriteNoAnswer(CommMessage txmessage)
@@ -216,8 +216,8 @@ namespace Lab.Pid.Instrument
 						// two threads do not interleave on the channel.
 						lock (this)
 						{
-							byte[] check = CommMessage.FormatBuffer(txmessage);
-							ChannelWrite(check);
+							byte[] frame = CommMessage.FormatBuffer(txmessage);
+							ChannelWrite(frame);
 						}
 						break;	// OK
 					}

@@ -102,10 +102,10 @@ namespace Lab.Pid.Instrument
         {
             get
             {
-                int i = Count;
-                string[] retval = new string[i];
-                for (int c = 0; c < i; c++)
-                    retval[c] = this[c].Name;
+                int count = Count;
+                string[] retval = new string[count];
+                for (int i = 0; i < count; i++)
+                    retval[i] = this[i].Name;
                 return retval;
             }
         }
@@ -113,10 +113,10 @@ namespace Lab.Pid.Instrument
         {
             get
             {
-                int i = Count;
-                string[] retval = new string[i];
-                for (int c = 0; c < i; c++)
-                    retval[c] = this[c].Unit;
+                int count = Count;
+                string[] retval = new string[count];
+                for (int i = 0; i < count; i++)
+                    retval[i] = this[i].Unit;
                 return retval;
             }
         }
@@ -124,10 +124,10 @@ namespace Lab.Pid.Instrument
         {
             get
             {
-                int i = Count;
-                string[] retval = new string[i];
-                for (int c = 0; c < i; c++)
-                    retval[c] = this[c].Value;
+                int count = Count;
+                string[] retval = new string[count];
+                for (int i = 0; i < count; i++)
+                    retval[i] = this[i].Value;
                 return retval;
             }
         }
