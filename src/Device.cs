@@ -44,10 +44,7 @@ namespace Lab.Pid.Instrument
             {
                 string ident = _Identify(connection);
                 if ("lab.pid" == ident)
-                {
-                    Device i1805 = CreateAndConnect(connection);
-                    return i1805;
-                }
+                    return CreateAndConnect(connection);
             }
             // Reached when no port answered "lab.pid", including when the port list is empty.
             throw new Exception("No device found.");
@@ -83,10 +80,7 @@ namespace Lab.Pid.Instrument
             {
                 string devid = _Identify(connection);
                 if (ident == devid)
-                {
-                    Device i1805 = CreateAndConnect(connection);
-                    return i1805;
-                }
+                    return CreateAndConnect(connection);
             }
             throw new Exception(
                 "No device named '" + ident + "' found.");
@@ -112,26 +106,26 @@ namespace Lab.Pid.Instrument
                 if ("lab.pid" != devid)
                     continue;
                 // this is the instrument
-                Device i1805 = null;
+                Device device = null;
                 // A device that identifies but fails to connect lets its exception escape, which
                 // ends the scan; the finally block only closes devices that connected.
                 try
                 {
-                    i1805 = CreateAndConnect(connection);
+                    device = CreateAndConnect(connection);
                     devcon.Add(connection);
                     string str = "Lab Pid #{0} found on {1}";
                     string desc =
-                        string.Format(str, i1805.Serialnumber, i1805.Connection);
+                        string.Format(str, device.Serialnumber, device.Connection);
                     devdesc.Add(desc);
                 }
                 finally
                 {
-                    if (i1805 != null)
+                    if (device != null)
                     {
                         // Each found device is closed again right away, so the scan leaves no port
                         // open.
-                        i1805.Disconnect();
-                        i1805 = null;
+                        device.Disconnect();
+                        device = null;
                     }
                 }
             }
@@ -204,18 +198,18 @@ namespace Lab.Pid.Instrument
             if ("lab.pid" != devid)
                 throw new Exception(
                     "Device identification mismatch");
-            Device i1805 = new Device();
+            Device device = new Device();
             try
             {
-                i1805.Connect(connection);
-                return i1805;
+                device.Connect(connection);
+                return device;
             }
             catch
             {
                 // A failed Connect may leave the link half open; closing it here releases the port
                 // before the exception is rethrown.
-                i1805.Disconnect();
-                i1805 = null;
+                device.Disconnect();
+                device = null;
                 GC.WaitForPendingFinalizers();
                 throw;
             }
